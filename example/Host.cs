@@ -48,8 +48,8 @@ namespace MarkLoans.Example
                 case "leave": NetworkManager.singleton.Disconnect(players[words[1]].conn); players.Remove(words[1]); break;
                 case "move": Move(words[1], words[2]); break;
                 case "press": (words[1].ToLowerInvariant() == "e" ? Keyboard.current.eKey : Keyboard.current.escapeKey).Press(); break;
-                case "slider": Controls<Slider>().First().value = (float)Number(1); break;
-                case "click": Controls<Button>().First(b => Label(b) == rest).onClick.Invoke(); break;
+                case "slider": foreach (var slider in Controls<Slider>()) slider.value = (float)Number(1); break;
+                case "click": Controls<Button>().FirstOrDefault(b => Label(b) == rest)?.onClick.Invoke(); break;
                 case "borrow":
                     Send(words[1], "Quote", null, Number(2)); PlayerLoop.Run(.2f);
                     Send(words[1], "Propose", Received(words[1])?.Quote?.Id); break;

@@ -232,7 +232,7 @@ public static class Game
 {
     public static void Boot(string gameFolder)
     {
-        Application.persistentDataPath = gameFolder;
+        Application.persistentDataPath = gameFolder; InputEvents.ActiveLayer = InputLayer.World;
         Shader.Load("Universal Render Pipeline/Lit", "_BaseColor", "_BaseMap");
         SceneManager.SceneContent = scene =>
         {

@@ -72,6 +72,7 @@ namespace Mirror
         public static NetworkConnectionToClient localConnection { get; internal set; }
         public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage =>
             handlers[typeof(T).FullName] = ((conn, reader) => handler(conn, Reader<T>.read(reader)), requireAuthentication);
+        internal static void Shutdown() { active = false; localConnection = null; handlers.Clear(); }
         internal static void Receive(NetworkConnectionToClient conn, byte[] bytes)
         {
             var reader = new NetworkReader(bytes);
@@ -86,6 +87,7 @@ namespace Mirror
         public static bool isConnected { get; internal set; }
         public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage =>
             handlers[typeof(T).FullName] = reader => handler(Reader<T>.read(reader));
+        internal static void Shutdown() => handlers.Clear();
         public static void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage { if (isConnected) NetworkServer.Receive(NetworkServer.localConnection, NetworkWriter.Pack(message)); }
         internal static void Receive(byte[] bytes)
         {
@@ -115,7 +117,7 @@ namespace Mirror
         {
             OnStopClient(); NetworkClient.active = NetworkClient.isConnected = false;
             foreach (var conn in NetworkServer.connections.Values.ToList()) Disconnect(conn);
-            NetworkServer.active = false; NetworkServer.localConnection = null;
+            NetworkServer.Shutdown(); NetworkClient.Shutdown();
         }
         /// <summary>A remote player connects to this host.</summary>
         public NetworkConnectionToClient Connect() { var conn = new NetworkConnectionToClient(); NetworkServer.connections[conn.connectionId] = conn; OnServerAddPlayer(conn); return conn; }
