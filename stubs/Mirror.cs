@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 namespace Mirror
 {
     public interface NetworkMessage { }
-    public static class Channels { public const int Reliable = 0, Unreliable = 1; }
+    public static class Channels { public const int Reliable = 0; }
     public static class Writer<T> { public static Action<NetworkWriter, T> write; }
     public static class Reader<T> { public static Func<NetworkReader, T> read; }
 

@@ -16,7 +16,6 @@ namespace UnityEngine
         public virtual string name { get; set; }
         public static bool operator ==(Object a, Object b) => a is null || a.destroyed ? b is null || b.destroyed : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public static void DontDestroyOnLoad(Object target) { if (target is GameObject g) g.transform.root.gameObject.keep = true; }
         public static void Destroy(Object target)
         {
@@ -49,7 +48,6 @@ namespace UnityEngine
         internal bool keep;
         public bool activeSelf { get; internal set; } = true;
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public GameObject(string name, params Type[] components)
         {
@@ -152,7 +150,7 @@ namespace UnityEngine
         public bool IsChildOf(Transform other) => this == other || (parent != null && parent.IsChildOf(other));
     }
 
-    public class RectTransform : Transform { public Vector2 sizeDelta, anchorMin, anchorMax, anchoredPosition; }
+    public class RectTransform : Transform { public Vector2 sizeDelta; }
 
     public struct Vector2 { public float x, y; public Vector2(float x, float y) { this.x = x; this.y = y; } }
 
