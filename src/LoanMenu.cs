@@ -18,8 +18,9 @@ private bool CanVote=>View?.Proposal!=null&&View.Proposal.Eligible.Contains(View
 internal void Receive(View view){
 View=view;
 if(view.Notice!=null)lastNotice=view.Notice;
-// A quote arrives only in the reply to its asker; a vote or a closed day makes the shown one stale.
-if(view.Quote!=null)quote=view.Quote;else if(view.Proposal!=null||!view.Ready)quote=null;
+// A quote arrives only in the reply to its asker; a vote, a notice or a closed day makes the shown
+// one stale.
+if(view.Quote!=null)quote=view.Quote;else if(view.Proposal!=null||view.Notice!=null||!view.Ready)quote=null;
 // A vote this player can still cast opens the menu once, wherever the player stands.
 if(CanVote&&shownVote!=view.Proposal.Id){shownVote=view.Proposal.Id;OpenUI();}
 if(open)Refresh();}
