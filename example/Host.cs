@@ -88,6 +88,8 @@ namespace MarkLoans.Example
             else { Vector3 toCentre = elevator.transform.position - mark.transform.position; toCentre.y = 0; body.position = mark.transform.position + toCentre * (1.5f / toCentre.magnitude); }
         }
 
+        static string Money(BigNumber value) => MoneyFormatter.FormatWithDollar(value, false);
+        static string Length(float value) => value.ToString("0.00", CultureInfo.InvariantCulture);
         static Canvas Menu => UnityEngine.Object.FindAnyObjectByType<Canvas>();
         static IEnumerable<T> Controls<T>() => Menu == null ? Enumerable.Empty<T>() : Menu.GetComponentsInChildren<T>().Where(c => (c as Component).gameObject.activeInHierarchy);
         static string Label(Button button) => button.GetComponentsInChildren<TextMeshProUGUI>()[0].text;
@@ -97,7 +99,7 @@ namespace MarkLoans.Example
         {
             var game = GameManager.Instance; var lines = new List<string>
             {
-                "funds " + MoneyFormatter.FormatWithDollar(MoneyManager.Instance.balance, false) + ", quota " + MoneyFormatter.FormatWithDollar(game.currentQuota, false) +
+                "funds " + Money(MoneyManager.Instance.balance) + ", quota " + Money(game.currentQuota) +
                 ", day " + (game.daysPassed + 1) + ", state " + game.state + ", scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name +
                 ", escape menu " + (UnityEngine.Object.FindAnyObjectByType<EscapeMenu>()?.isOpen == true ? "open" : "shut") + ", cursor " + (Cursor.visible ? "free" : "locked")
             };
@@ -106,8 +108,8 @@ namespace MarkLoans.Example
             else
             {
                 var visible = mark.GetComponentsInChildren<Renderer>(); Bounds body = visible[0].bounds; foreach (var r in visible) body.Encapsulate(r.bounds);
-                lines.Add("Mark: elevator corner " + elevator.transform.InverseTransformPoint(mark.transform.position) + ", " + body.size.y.ToString("0.00", CultureInfo.InvariantCulture) +
-                    " tall, feet at " + body.min.y.ToString("0.00", CultureInfo.InvariantCulture) + " on the floor at " + elevator.transform.position.y.ToString("0.00", CultureInfo.InvariantCulture) +
+                lines.Add("Mark: elevator corner " + elevator.transform.InverseTransformPoint(mark.transform.position) + ", " + Length(body.size.y) +
+                    " tall, feet at " + Length(body.min.y) + " on the floor at " + Length(elevator.transform.position.y) +
                     ", collider " + mark.GetComponent<BoxCollider>().size + ", name \"" + mark.GetComponentsInChildren<TextMeshPro>()[0].text.Split('\n')[0] + "\"");
             }
             if (Menu == null) lines.Add("menu: closed");
@@ -127,9 +129,9 @@ namespace MarkLoans.Example
             View view = Received(player);
             if (view == null) return player + " has received nothing.";
             string text = player + ": day " + (view.Day + 1) + ", " + (view.Ready ? "Mark lends today" : "Mark is not lending") + ", notice: " + (view.Notice ?? "none");
-            if (view.Quote != null) text += Environment.NewLine + "  quote " + MoneyFormatter.FormatWithDollar(view.Quote.Principal, false) + " at " + view.Quote.Rate + "%, total " + MoneyFormatter.FormatWithDollar(view.Quote.Total, false);
-            if (view.Proposal != null) text += Environment.NewLine + "  vote " + MoneyFormatter.FormatWithDollar(view.Proposal.Terms.Principal, false) + ": approvals " + view.Proposal.Approved.Count + "/" + view.Proposal.Required;
-            foreach (var loan in view.Ledger.Loans) text += Environment.NewLine + "  loan " + MoneyFormatter.FormatWithDollar(loan.Terms.Total, false) + " " + loan.Status;
+            if (view.Quote != null) text += Environment.NewLine + "  quote " + Money(view.Quote.Principal) + " at " + view.Quote.Rate + "%, total " + Money(view.Quote.Total);
+            if (view.Proposal != null) text += Environment.NewLine + "  vote " + Money(view.Proposal.Terms.Principal) + ": approvals " + view.Proposal.Approved.Count + "/" + view.Proposal.Required;
+            foreach (var loan in view.Ledger.Loans) text += Environment.NewLine + "  loan " + Money(loan.Terms.Total) + " " + loan.Status;
             return text;
         }
     }

@@ -45,8 +45,7 @@ GameObject bar=Element("Percent",panel,new Vector2(460f,24f));bar.AddComponent<I
 slider=bar.AddComponent<Slider>();
 GameObject handle=Element("Handle",Element("Handle Area",bar.transform,new Vector2(440f,24f)).transform,new Vector2(20f,24f));
 slider.targetGraphic=handle.AddComponent<Image>();slider.handleRect=(RectTransform)handle.transform;
-// The slider lands only on the configured steps.
-slider.onValueChanged.AddListener(value=>{if(View!=null)slider.SetValueWithoutNotify((float)View.Rules.Snap(value));Refresh();});
+slider.onValueChanged.AddListener(value=>Refresh());
 MakeButton(panel,"Quote",()=>Wire.Send("Quote",null,slider.value));
 quoteText=Text(panel,18f);
 propose=MakeButton(panel,"Propose",()=>{if(quote!=null)Wire.Send("Propose",quote.Id);});
@@ -61,6 +60,7 @@ if(View==null){header.text="Mark is waiting for the host's books.";return;}
 LoanRules rules=View.Rules;
 header.text="MARK THE SHARK\nDay "+(View.Day+1).ToString()+", base quota "+Money(View.BaseQuota)+"\n"+(View.Ready?"Mark lends today.":"Mark is not lending today.");
 notice.text=lastNotice??"";
+// The slider lands only on the configured steps.
 slider.minValue=(float)rules.MinPercent;slider.maxValue=(float)rules.MaxPercent;slider.SetValueWithoutNotify((float)rules.Snap(slider.value));
 percent.text="Borrow "+slider.value.ToString("0.##")+"% of the base quota";
 quoteText.text=quote==null?"":"Quote: "+Terms(quote);

@@ -69,7 +69,7 @@ namespace BepInEx.Configuration
             this.path = path; string section = "";
             if (File.Exists(path))
                 foreach (string line in File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && l[0] != '#'))
-                    if (line[0] == '[') section = line.Trim('[', ']'); else if (line.Contains('=')) read[section + "." + line.Split('=')[0].Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                    if (line[0] == '[') section = line.Trim('[', ']'); else if (line.IndexOf('=') is int at && at > 0) read[section + "." + line.Substring(0, at).Trim()] = line.Substring(at + 1).Trim();
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

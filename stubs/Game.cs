@@ -186,7 +186,8 @@ public sealed class SaveManager : NetworkSingleton<SaveManager>
     void Apply()
     {
         MoneyManager.Instance.balance = BigNumber.FromDouble(currentSaveData.money);
-        MoneyManager.Instance.Network_dayStartBalanceM = BigNumber.FromDouble(currentSaveData.dayStartMoney).Mantissa; MoneyManager.Instance.Network_dayStartBalanceE = BigNumber.FromDouble(currentSaveData.dayStartMoney).Exponent;
+        BigNumber dayStart = BigNumber.FromDouble(currentSaveData.dayStartMoney);
+        MoneyManager.Instance.Network_dayStartBalanceM = dayStart.Mantissa; MoneyManager.Instance.Network_dayStartBalanceE = dayStart.Exponent;
         GameManager.Instance.currentQuota = BigNumber.FromDouble(currentSaveData.quota); GameManager.Instance.daysPassed = currentSaveData.day;
     }
     public void SaveGame()
@@ -221,7 +222,7 @@ public sealed class CustomNetworkManager : NetworkManager
         var player = new GameObject("Player " + conn.connectionId, typeof(NetworkIdentity), typeof(PlayerController), typeof(PlayerInteract));
         var spawn = FindAnyObjectByType<ElevatorManager>()?.playerSpawnPosition;
         if (spawn != null) player.transform.position = spawn.position;
-        conn.identity = player.GetComponent<NetworkIdentity>(); conn.identity.isLocalPlayer = conn == NetworkServer.localConnection; conn.identity.connectionToClient = conn;
+        conn.identity = player.GetComponent<NetworkIdentity>(); conn.identity.isLocalPlayer = conn == NetworkServer.localConnection;
         if (conn.identity.isLocalPlayer) { Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false; }
     }
     public override void OnServerSceneChanged(string sceneName) { foreach (var conn in NetworkServer.connections.Values) OnServerAddPlayer(conn); }

@@ -98,13 +98,12 @@ namespace Mirror
 
     public static class NetworkTime { public static double time => Time.unscaledTimeAsDouble; }
 
-    public sealed class NetworkIdentity : Behaviour { public bool isLocalPlayer; public NetworkConnectionToClient connectionToClient; }
+    public sealed class NetworkIdentity : Behaviour { public bool isLocalPlayer; }
     public class NetworkBehaviour : MonoBehaviour { public bool isLocalPlayer => GetComponent<NetworkIdentity>()?.isLocalPlayer ?? false; }
 
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton;
-        public string networkSceneName;
         private void Awake() => singleton = this;
         public void StartHost()
         {
@@ -128,6 +127,6 @@ namespace Mirror
         public virtual void OnServerAddPlayer(NetworkConnectionToClient conn) { }
         public virtual void OnServerSceneChanged(string sceneName) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void ServerChangeScene(string newSceneName) { networkSceneName = newSceneName; SceneManager.LoadScene(newSceneName); OnServerSceneChanged(newSceneName); }
+        public virtual void ServerChangeScene(string newSceneName) { SceneManager.LoadScene(newSceneName); OnServerSceneChanged(newSceneName); }
     }
 }
