@@ -1,19 +1,10 @@
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using Mirror;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
 using TMPro;
-using UnityEngine; using UnityEngine.UI;
-using UnityEngine.SceneManagement;
+using UnityEngine;
 
 namespace MarkLoans
 {

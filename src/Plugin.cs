@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.IO;using System.Linq;using System.Reflection;using System.Runtime.CompilerServices;using System.Text;using BepInEx;using BepInEx.Configuration;using BepInEx.Logging;using HarmonyLib;using Mirror;using Newtonsoft.Json;using TMPro;using UnityEngine;using UnityEngine.EventSystems;using UnityEngine.InputSystem;using UnityEngine.InputSystem.UI;using UnityEngine.UI;using UnityEngine.SceneManagement;
+using System;using System.Collections.Generic;using System.IO;using System.Linq;using BepInEx;using BepInEx.Configuration;using BepInEx.Logging;using HarmonyLib;using Mirror;using UnityEngine;using UnityEngine.SceneManagement;
 namespace MarkLoans{
 /// <summary>
 /// Host-side loan controller: quotes, team votes, saved commits, day-end settlement and the loss

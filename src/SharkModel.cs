@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.IO;using System.Linq;using UnityEngine;
+using System;using System.IO;using System.Linq;using UnityEngine;
 namespace MarkLoans{
 internal static class SharkModel{
 /// <summary>
