@@ -5,7 +5,7 @@ namespace MarkLoans{
 /// trigger. Clients must run the same version string, since requests with any other version are
 /// ignored.
 /// </summary>
-[BepInPlugin("local.markloans","Mark Loans","1.0.5")]public sealed class Plugin:BaseUnityPlugin{public const string Version="1.0.5";
+[BepInPlugin("local.markloans","Mark Loans",Plugin.Version)]public sealed class Plugin:BaseUnityPlugin{public const string Version="1.0.5";
 internal static Plugin Instance;internal bool Loaded;internal bool Faulted;internal bool StartupHealthy;internal LoanMenu Menu;internal MarkVisual Visual;
 private Harmony harmony;private Proposal proposal;
 private ConfigEntry<double> min;private ConfigEntry<double> max;private ConfigEntry<double> step;private ConfigEntry<double> minRate;private ConfigEntry<double> maxRate;private ConfigEntry<double> duration;
@@ -36,7 +36,7 @@ harmony=new Harmony("local.markloans");
 try{Rules.Validate();harmony.PatchAll(typeof(Plugin).Assembly);StartupHealthy=true;}
 catch(Exception exception){Faulted=true;Logger.LogError("Mark Loans disabled: "+exception);}
 SceneManager.sceneLoaded+=SceneLoaded;
-Logger.LogInfo("Mark Loans 1.0.5 loaded. All players must install this version. Multiplayer validation pending.");}
+Logger.LogInfo("Mark Loans "+Version+" loaded. All players must install this version. Multiplayer validation pending.");}
 /// <summary>
 /// Any scene change drops a pending vote on the host, so a vote never survives into another scene.
 /// </summary>
@@ -112,7 +112,7 @@ if(peer.Quote==null||request.Id!=peer.Quote.Id||NetworkTime.time>=peer.QuoteExpi
 List<NetworkConnectionToClient> voters=NetworkServer.connections.Values.Where(x=>x.isAuthenticated).ToList();
 // Every authenticated player must have said Hello and have a spawned identity, so no one is left
 // out of the vote.
-if(voters.Any(x=>x.identity==null||!peers.ContainsKey(x)))throw new InvalidOperationException("Every connected player must have Mark Loans 1.0.5 and finish joining before borrowing.");
+if(voters.Any(x=>x.identity==null||!peers.ContainsKey(x)))throw new InvalidOperationException("Every connected player must have Mark Loans "+Version+" and finish joining before borrowing.");
 proposal=Proposal.Start(peer.Quote,peer.Session,voters.Select(x=>peers[x].Session),NetworkTime.time);
 // All outstanding quotes are cleared once a vote starts, so no one can propose against terms
 // quoted before it.
