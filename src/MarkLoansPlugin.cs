@@ -59,7 +59,7 @@ namespace MarkLoans
             }
             if (mark != null) UnityEngine.Object.Destroy(mark); elevator = current; placedOffset = wanted; placedHeight = markHeight;
             mark = new GameObject("Mark The Shark", typeof(BoxCollider), typeof(MarkInteractable)); mark.transform.SetParent(elevator.transform, false);
-            mark.transform.localPosition = new Vector3(offset[0], offset[1], offset[2]);
+            mark.transform.localPosition = wanted;
             var body = mark.GetComponent<BoxCollider>();
 
             var model = UnityEngine.Object.Instantiate(template, mark.transform);
