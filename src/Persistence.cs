@@ -1,12 +1,12 @@
 using System; using System.Collections.Generic; using System.IO; using System.Runtime.CompilerServices; using HarmonyLib; using Mirror; using Newtonsoft.Json.Linq; using UnityEngine;
 namespace MarkLoans
 {internal static class Persistence
-{internal const string Key="markLoans";static readonly ConditionalWeakTable<SaveData,Attached> Loaded=new ConditionalWeakTable<SaveData,Attached>();
+{internal const string Key="markLoans";static readonly ConditionalWeakTable<SaveData,Attached> Attachments=new ConditionalWeakTable<SaveData,Attached>();
 internal static readonly AccessTools.FieldRef<SaveManager,SaveData> Current=AccessTools.FieldRefAccess<SaveManager,SaveData>("currentSaveData");
 internal static readonly AccessTools.FieldRef<SaveManager,bool> HasLoaded=AccessTools.FieldRefAccess<SaveManager,bool>("hasLoadedGame");
 sealed class Attached{public Ledger Ledger;public bool Invalid;}
 internal static void AttachRead(string json,object result)
-{if(!(result is SaveData data))return;var a=Loaded.GetOrCreateValue(data);try
+{if(!(result is SaveData data))return;var a=Attachments.GetOrCreateValue(data);try
 {var token=JObject.Parse(json)[Key];a.Ledger=token==null?new Ledger():Codec.Read<Ledger>(token.ToString());a.Ledger.Validate();}
 catch(Exception e){a.Invalid=true;Plugin.Instance.Logger.LogError("Mark Loans save data could not be read: "+e.Message);}}
 
@@ -15,7 +15,7 @@ catch(Exception e){a.Invalid=true;Plugin.Instance.Logger.LogError("Mark Loans sa
 /// whose ledger loaded cleanly.
 /// </summary>
 internal static void AttachWrite(object obj,ref string json)
-{if(!(obj is SaveData data))return;var a=Loaded.GetOrCreateValue(data);
+{if(!(obj is SaveData data))return;var a=Attachments.GetOrCreateValue(data);
 if(NetworkServer.active&&SaveManager.Instance!=null&&data==Current(SaveManager.Instance)&&Plugin.Instance.Loaded)a.Ledger=Plugin.Instance.State;
 // Throwing aborts the save, which keeps an unreadable ledger on disk instead of erasing it with an
 // empty one.
@@ -27,7 +27,7 @@ var token=JObject.Parse(json);token[Key]=JToken.Parse(Codec.Write(a.Ledger));jso
 /// state untouched.
 /// </summary>
 internal static void OnLoad(SaveManager manager,bool wasLoaded)
-{if(!NetworkServer.active||wasLoaded||!HasLoaded(manager)||Current(manager)==null)return;var a=Loaded.GetOrCreateValue(Current(manager));
+{if(!NetworkServer.active||wasLoaded||!HasLoaded(manager)||Current(manager)==null)return;var a=Attachments.GetOrCreateValue(Current(manager));
 // A damaged ledger leaves Loaded false and Faulted true, which stops quota, deadline and save
 // hooks from acting on it.
 Plugin.Instance.State=a.Ledger??new Ledger();Plugin.Instance.Loaded=!a.Invalid;Plugin.Instance.Faulted=!Plugin.Instance.StartupHealthy||a.Invalid;

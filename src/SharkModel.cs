@@ -4,7 +4,7 @@ internal static class SharkModel{
 /// <summary>
 /// Expects at least three values; fewer throws.
 /// </summary>
-private static Vector3 V(float[] values)=>new Vector3(values[0],values[1],values[2]);
+private static Vector3 ToVector3(float[] values)=>new Vector3(values[0],values[1],values[2]);
 internal static GameObject Load(string directory,Transform parent){
 Model model=Codec.Read<Model>(File.ReadAllText(Path.Combine(directory,"model.json")));
 // Only format 2 files are accepted.
@@ -32,8 +32,8 @@ if(material.HasProperty("_MainTex"))material.SetTexture("_MainTex",texture);}
 return material;}).ToArray();
 foreach(RendererData rendererData in model.renderers){
 MeshData meshData=Codec.Read<MeshData>(File.ReadAllText(Path.Combine(directory,rendererData.mesh)));
-Mesh mesh=new Mesh{name="Mark original shark mesh",vertices=meshData.posedVertices.Select(V).ToArray()};
-mesh.normals=meshData.posedNormals.Select(V).ToArray();
+Mesh mesh=new Mesh{name="Mark original shark mesh",vertices=meshData.posedVertices.Select(ToVector3).ToArray()};
+mesh.normals=meshData.posedNormals.Select(ToVector3).ToArray();
 if(meshData.uv!=null)mesh.uv=meshData.uv.Select(uv=>new Vector2(uv[0],uv[1])).ToArray();
 // Each triangle list becomes its own submesh, and its index matches the renderer's material slot.
 mesh.subMeshCount=meshData.triangles.Length;
