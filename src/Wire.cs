@@ -19,4 +19,4 @@ internal static void RegisterClient(){NetworkClient.ReplaceHandler<MarkLoanReply
 /// <summary>
 /// Silently does nothing while disconnected; the version string travels with every request.
 /// </summary>
-internal static void Send(string kind,string id=null,double percent=0,bool approve=false){if(NetworkClient.isConnected)NetworkClient.Send(new MarkLoanRequest{Kind=kind,Id=id,Percent=percent,Approve=approve,Version=Plugin.Version},0);}}}
+internal static void Send(string kind,string id=null,double percent=0,bool approve=false){if(NetworkClient.isConnected)NetworkClient.Send(new MarkLoanRequest{Kind=kind,Id=id,Percent=percent,Approve=approve,Version=Plugin.Version},Channels.Reliable);}}}
